@@ -1,0 +1,212 @@
+/*
+ * Holds this device's shift and drawer snapshot in immutable records and derives the action rules
+ * from it. Each With* method returns a copy made with `with`, so callers must keep the returned
+ * state. TillActions reads only the derived flags IsCheckedIn, IsTodayClosed, IsDrawerOpen and
+ * IsDrawerRejected. Each action checks its rules in a fixed order, and the first rule that fails
+ * supplies the denial reason.
+ */
+namespace Daldatra.Core;
+
+/// <summary>Aksi yang menjadi masuk akal pada keadaan terminal ini (ADR-027).</summary>
+public sealed record ActionAvailability(bool Allowed, string Reason)
+{
+    /// <summary>
+    /// An allowed result carries an empty reason, so callers should test Allowed rather than the
+    /// reason text.
+    /// </summary>
+    public static ActionAvailability Allow() => new(true, string.Empty);
+    public static ActionAvailability Deny(string reason) => new(false, reason);
+}
+
+/// <summary>
+/// Keadaan shift dan laci kas pada perangkat ini. Immutable; setiap transisi
+/// menghasilkan salinan baru.
+/// </summary>
+public sealed record TillState(
+    DataLoadState LoadState,
+    AttendanceRecord? ActiveShift,
+    AttendanceRecord? LastShift,
+    DrawerRecord? Drawer,
+    string? ErrorMessage,
+    DrawerRecord? RejectedDrawer = null,
+    string? RejectedDrawerDate = null)  // Tanggal bisnis shift asal penolakan (yyyy-MM-dd)
+{
+    /// <summary>
+    /// Shared single instances; transitions always copy, so no caller can change them for another.
+    /// </summary>
+    public static TillState Empty { get; } = new(DataLoadState.Empty, null, null, null, null, null, null);
+    public static TillState Loading { get; } = new(DataLoadState.Loading, null, null, null, null, null, null);
+
+    /// <summary>
+    /// Both conditions are needed: an ActiveShift without CheckInAt counts as not checked in, and
+    /// every drawer and sell rule builds on this flag.
+    /// </summary>
+    public bool IsCheckedIn => ActiveShift?.CheckInAt != null && ActiveShift.CheckOutAt == null;
+
+    /// <summary>
+    /// Shift terakhir di perangkat ini sudah ditutup pada hari ini — check-in lagi tidak
+    /// boleh lewat tombol kasir.
+    /// </summary>
+    public bool IsTodayClosed =>
+        LastShift?.CheckOutAt is { } closedAt && WibTime.Date(closedAt) == WibTime.Date(DateTimeOffset.UtcNow);
+
+    /// <summary>
+    /// Laci masih terbuka (belum ditutup). Aksi penjualan tidak boleh aktif kalau ini false.
+    /// Penutupan laci tidak mengunci shift — kasir tetap bisa mengakhiri shift sendiri
+    /// setelah laci ditutup.
+    /// </summary>
+    public bool IsDrawerOpen =>
+        IsCheckedIn && Drawer is { OpenedAt: not null, ClosedAt: null };
+
+    /// <summary>
+    /// Laci ditutup tapi dikembalikan admin untuk diedit ulang (<c>pending_audit</c>).
+    /// Deteksi memakai kombinasi field terstruktur, bukan hasil terjemahan teks.
+    /// Satu sumber kebenaran lintas UI (ADR-027).
+    /// </summary>
+    public bool IsDrawerRejected =>
+        Drawer is { ClosedAt: not null, RejectedAt: not null }
+        && Drawer.Status == "pending_audit";
+
+    public string EmptyMessage =>
+        "Belum ada shift aktif di perangkat ini. Lakukan check-in untuk memulai.";
+
+    /// <summary>
+    /// Only the load state and message change; the shift and drawer data stay, so the action rules
+    /// still work on the last known values.
+    /// </summary>
+    public TillState WithError(string message) =>
+        this with { LoadState = DataLoadState.Error, ErrorMessage = message };
+
+    public TillState WithCheckIn(AttendanceRecord attendance)
+    {
+        // Check-in yang ternyata sudah memiliki waktu checkout tidak boleh diperlakukan
+        // sebagai shift kasir aktif. Jaga invariant Core di sini agar semua jalur UI/test
+        // memakai aturan yang sama.
+        if (attendance.CheckOutAt == null)
+        {
+            // LastShift is also set to the open attendance, so IsTodayClosed stays false for as
+            // long as this shift runs.
+            return this with { LoadState = DataLoadState.Ready, ActiveShift = attendance, LastShift = attendance, ErrorMessage = null };
+        }
+
+        // An attendance that already has a checkout is routed here, becomes LastShift, and can
+        // make IsTodayClosed true, which then denies CheckIn for the rest of that day.
+        return WithCheckOut(attendance);
+    }
+
+    /// <summary>
+    /// Drawer is kept; IsDrawerOpen turns false anyway because it requires IsCheckedIn.
+    /// </summary>
+    public TillState WithCheckOut(AttendanceRecord attendance) =>
+        this with { LoadState = DataLoadState.Ready, ActiveShift = null, LastShift = attendance, ErrorMessage = null };
+
+    public TillState WithDrawer(DrawerRecord drawer) =>
+        this with { LoadState = DataLoadState.Ready, Drawer = drawer, ErrorMessage = null };
+
+    /// <summary>
+    /// Kept apart from Drawer and leaves LoadState alone, so IsDrawerRejected and CloseDrawer never
+    /// read this value.
+    /// </summary>
+    public TillState WithRejectedDrawer(DrawerRecord drawer, string shiftDate) =>
+        this with { RejectedDrawer = drawer, RejectedDrawerDate = shiftDate };
+}
+
+public static class TillActions
+{
+    public static ActionAvailability CheckIn(TillState state)
+    {
+        if (state.IsCheckedIn)
+        {
+            return ActionAvailability.Deny("Shift sudah aktif. Akhiri shift sebelum check-in lagi.");
+        }
+
+        // Checked after IsCheckedIn, so a running shift reports its own reason first.
+        if (state.IsTodayClosed)
+        {
+            return ActionAvailability.Deny("Shift hari ini sudah ditutup. Tidak bisa check-in lagi hari ini.");
+        }
+
+        return ActionAvailability.Allow();
+    }
+
+    public static ActionAvailability Sell(TillState state)
+    {
+        if (!state.IsCheckedIn)
+        {
+            return ActionAvailability.Deny("Lakukan check-in sebelum menjual tiket.");
+        }
+
+        if (!state.IsDrawerOpen)
+        {
+            return ActionAvailability.Deny("Buka laci kas sebelum menjual tiket.");
+        }
+
+        return ActionAvailability.Allow();
+    }
+
+    public static ActionAvailability OpenDrawer(TillState state)
+    {
+        if (!state.IsCheckedIn)
+        {
+            return ActionAvailability.Deny("Lakukan check-in sebelum membuka laci kas.");
+        }
+
+        // Tested before the ClosedAt rule below, so an open drawer always gets this reason.
+        if (state.IsDrawerOpen)
+        {
+            return ActionAvailability.Deny("Laci kas sudah terbuka.");
+        }
+
+        // Laci yang sudah ditutup tidak dibuka ulang.
+        if (state.Drawer?.ClosedAt != null)
+        {
+            // WithCheckIn does not clear Drawer, so a closed drawer still held in state keeps
+            // denying here until WithDrawer replaces it.
+            return ActionAvailability.Deny("Laci hari ini sudah ditutup dan tidak dapat dibuka lagi. Akhiri shift atau hubungi admin.");
+        }
+
+        return ActionAvailability.Allow();
+    }
+
+    public static ActionAvailability CloseDrawer(TillState state)
+    {
+        // Laci yang dikembalikan admin untuk direvisi boleh disubmit ulang, tanpa
+        // syarat shift aktif; aturannya tetap di Core supaya tidak ada dua sumber
+        // kebenaran (ADR-027).
+        if (state.IsDrawerRejected)
+        {
+            // Tested before any shift check, so a drawer returned as pending_audit can be
+            // resubmitted even after checkout.
+            return ActionAvailability.Allow();
+        }
+
+        if (!state.IsCheckedIn)
+        {
+            return ActionAvailability.Deny("Lakukan check-in sebelum menutup laci kas.");
+        }
+
+        if (!state.IsDrawerOpen)
+        {
+            return ActionAvailability.Deny("Buka laci kas sebelum menutupnya.");
+        }
+
+        return ActionAvailability.Allow();
+    }
+
+    public static ActionAvailability CheckOut(TillState state)
+    {
+        if (!state.IsCheckedIn)
+        {
+            return ActionAvailability.Deny("Belum ada shift aktif. Lakukan check-in terlebih dahulu.");
+        }
+
+        if (state.IsDrawerOpen)
+        {
+            // Only an open drawer blocks checkout; with Drawer null (never opened) or already
+            // closed, checkout is allowed.
+            return ActionAvailability.Deny("Tutup laci kas sebelum mengakhiri shift.");
+        }
+
+        return ActionAvailability.Allow();
+    }
+}
