@@ -338,7 +338,7 @@ public sealed class DaldatraApiClient
         {
             // Same transport wrapping as SendAsync: caller cancellation propagates as-is, other
             // cancellations such as timeouts become transient errors.
-            throw new DaldatraApiException("Server DALDATRA tidak dapat dihubungi. Periksa jaringan lalu coba lagi.", null, null, transient: true, ex);
+            throw new DaldatraApiException("Server DALDATRA tidak dapat dihubungi. Periksa jaringan lalu coba lagi.", null, null, isNetworkFailure: true, ex);
         }
     }
 
@@ -362,7 +362,7 @@ public sealed class DaldatraApiClient
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
-            throw new DaldatraApiException("Server DALDATRA tidak dapat dihubungi. Periksa jaringan lalu coba lagi.", null, null, transient: true, ex);
+            throw new DaldatraApiException("Server DALDATRA tidak dapat dihubungi. Periksa jaringan lalu coba lagi.", null, null, isNetworkFailure: true, ex);
         }
     }
 

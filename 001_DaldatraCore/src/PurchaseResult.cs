@@ -30,4 +30,11 @@ public sealed record PurchaseResult(
     /// </summary>
     public string TicketCode { get; init; }
     public string? ParkingCode { get; init; }
+
+    /// <summary>
+    /// True when every amount a receipt is composed from came back: unit price, ticket total,
+    /// parking amount and total.
+    /// </summary>
+    public bool HasMoney =>
+        UnitPrice.HasValue && TicketTotal.HasValue && ParkingAmount.HasValue && TotalAmount.HasValue;
 }

@@ -6,6 +6,15 @@ using System.Collections.Generic;
 
 namespace Daldatra.Core
 {
+    /// <summary>The shell's content areas; Dashboard is the default.</summary>
+    public enum ShellSection
+    {
+        Dashboard,
+        Drawer,
+        Pos,
+        Settings,
+    }
+
     /// <summary>Pure catalogue of the shell's section switcher.</summary>
     public sealed record ShellNavItem(ShellSection Section, string Label);
 
@@ -21,8 +30,8 @@ namespace Daldatra.Core
         /// </summary>
         public static IReadOnlyList<ShellNavItem> Items { get; } = new[]
         {
-            new ShellNavItem(ShellSection.Shift, "Shift"),
-            new ShellNavItem(ShellSection.Kas, "Kas"),
+            new ShellNavItem(ShellSection.Dashboard, "Shift"),
+            new ShellNavItem(ShellSection.Drawer, "Kas"),
             new ShellNavItem(ShellSection.Pos, "POS"),
             new ShellNavItem(ShellSection.Settings, "Pengaturan")
         };

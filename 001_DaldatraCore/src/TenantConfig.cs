@@ -4,11 +4,13 @@
  * file belongs to the requested venue, and Write stamps the normalized code into the document
  * before replacing the file through a temporary copy. SaveCatalog chains Read and Write, so it
  * fails before writing if the existing file is unreadable or belongs to another venue.
- * DaldatraJson holds the shared serializer settings and money parsing.
+ * DaldatraJson holds the shared serializer settings and money parsing. TenantKeyedSettings keeps
+ * the last venue code and one protected sign-in token per venue in one settings file.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -237,6 +239,118 @@ namespace Daldatra.Core
                     "Token tersimpan tidak dapat dibuka pada akun Windows ini.",
                     exception);
             }
+        }
+    }
+
+    /// <summary>Encrypts a secret for this machine's user; DpapiSecretProtector on Windows.</summary>
+    public interface ISecretProtector
+    {
+        byte[] Protect(byte[] plaintext, byte[] entropy);
+        byte[] Unprotect(byte[] ciphertext, byte[] entropy);
+    }
+
+    /// <summary>
+    /// The last venue signed in on this machine and one sign-in token per venue code, each token
+    /// encrypted by the protector with the code as entropy, kept in one JSON file.
+    /// </summary>
+    public sealed class TenantKeyedSettings
+    {
+        private readonly string _path;
+        private readonly ISecretProtector _protector;
+        private readonly object _gate = new();
+
+        public TenantKeyedSettings() : this(
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DALDATRA"),
+            new DpapiSecretProtector())
+        {
+        }
+
+        public TenantKeyedSettings(string folder, ISecretProtector protector)
+        {
+            _path = Path.Combine(Path.GetFullPath(folder), "settings.json");
+            _protector = protector;
+        }
+
+        public string? LastCode
+        {
+            get { lock (_gate) { return Read().LastCode; } }
+        }
+
+        /// <summary>
+        /// Null when no token is stored, or when the stored one cannot be opened on this account.
+        /// </summary>
+        public string? GetToken(string code)
+        {
+            var venue = VenueCode.Normalize(code);
+            lock (_gate)
+            {
+                if (!Read().Tokens.TryGetValue(venue, out var sealedToken)) return null;
+                try
+                {
+                    return Encoding.UTF8.GetString(_protector.Unprotect(Convert.FromBase64String(sealedToken), Entropy(venue)));
+                }
+                catch (Exception exception) when (exception is TokenProtectionUnavailableException or FormatException)
+                {
+                    return null;
+                }
+            }
+        }
+
+        public bool HasToken(string code) => GetToken(code) is not null;
+
+        /// <summary>Stores the token and makes the code the last one used.</summary>
+        public void SetToken(string code, string token)
+        {
+            var venue = VenueCode.Normalize(code);
+            var sealedToken = Convert.ToBase64String(_protector.Protect(Encoding.UTF8.GetBytes(token), Entropy(venue)));
+            lock (_gate)
+            {
+                var document = Read();
+                document.Tokens[venue] = sealedToken;
+                Write(document with { LastCode = venue });
+            }
+        }
+
+        /// <summary>Forgets the venue's token; the last code stays, so sign-in is pre-filled.</summary>
+        public void ClearToken(string code)
+        {
+            var venue = VenueCode.Normalize(code);
+            lock (_gate)
+            {
+                var document = Read();
+                if (document.Tokens.Remove(venue)) Write(document);
+            }
+        }
+
+        private static byte[] Entropy(string venue) => Encoding.UTF8.GetBytes("DALDATRA|" + venue);
+
+        /// <summary>A missing or unreadable file reads as no saved sign-in.</summary>
+        private SettingsDocument Read()
+        {
+            try
+            {
+                return File.Exists(_path)
+                    ? JsonSerializer.Deserialize<SettingsDocument>(File.ReadAllBytes(_path), DaldatraJson.Options) ?? new SettingsDocument()
+                    : new SettingsDocument();
+            }
+            catch (Exception exception) when (exception is JsonException or IOException)
+            {
+                return new SettingsDocument();
+            }
+        }
+
+        private void Write(SettingsDocument document)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+            var temp = _path + ".tmp";
+            File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(document, DaldatraJson.Options));
+            File.Move(temp, _path, overwrite: true);
+        }
+
+        private sealed record SettingsDocument
+        {
+            public string? LastCode { get; init; }
+            public Dictionary<string, string> Tokens { get; init; } = new();
         }
     }
 

@@ -7,6 +7,15 @@
  */
 namespace Daldatra.Core;
 
+/// <summary>Where the till's data stands: nothing yet, a call in flight, loaded, or failed.</summary>
+public enum DataLoadState
+{
+    Empty,
+    Loading,
+    Ready,
+    Error,
+}
+
 /// <summary>Aksi yang menjadi masuk akal pada keadaan terminal ini (ADR-027).</summary>
 public sealed record ActionAvailability(bool Allowed, string Reason)
 {

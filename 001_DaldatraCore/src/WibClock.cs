@@ -41,6 +41,12 @@ namespace Daldatra.Core
         }
     }
 
+    /// <summary>The current instant, handed to TillSession so a test can pin the business day.</summary>
+    public interface IWibClock
+    {
+        DateTimeOffset Now { get; }
+    }
+
     public sealed class WibClock : IWibClock
     {
         public DateTimeOffset Now => DateTimeOffset.UtcNow;
