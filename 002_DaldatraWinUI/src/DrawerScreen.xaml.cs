@@ -66,9 +66,9 @@ public sealed partial class DrawerScreen : UserControl
         // in preference to the fixed fallback.
         LoadText.Text = state.LoadState switch
         {
-            DataLoadState.NotLoaded => "Belum ada laci kas pada shift ini.",
+            DataLoadState.Empty => "Belum ada laci kas pada shift ini.",
             DataLoadState.Loading => "Memuat data laci kas...",
-            DataLoadState.Failed => state.ErrorMessage ?? "Data laci kas gagal dimuat.",
+            DataLoadState.Error => state.ErrorMessage ?? "Data laci kas gagal dimuat.",
             _ => string.Empty
         };
         // A drawer counts as open only when it exists and has no close time. Examples: a closed

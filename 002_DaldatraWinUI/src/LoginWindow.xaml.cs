@@ -90,7 +90,7 @@ public sealed partial class LoginWindow : Window
         var result = await resume.TryResumeAsync(CancellationToken.None);
         switch (result.Outcome)
         {
-            case SessionResumeOutcome.Resumed:
+            case SessionResumeOutcome.Restored:
                 CatalogResponse catalog = result.Catalog!;
                 try
                 {
@@ -108,11 +108,11 @@ public sealed partial class LoginWindow : Window
                 _resumedToken = result.Token;
                 _resumedCatalog = catalog;
                 return true;
-            case SessionResumeOutcome.SignInRequired:
+            case SessionResumeOutcome.Expired:
                 SetStatus("Sesi tersimpan sudah berakhir. Masukkan sandi untuk melanjutkan.",
                     isError: false);
                 return false;
-            case SessionResumeOutcome.Unreachable:
+            case SessionResumeOutcome.Offline:
                 SetStatus("Perangkat sedang offline. Sesi tersimpan dipakai lagi saat jaringan " +
                     "pulih; masuk dengan sandi bila ingin langsung berjualan.", isError: false);
                 return false;

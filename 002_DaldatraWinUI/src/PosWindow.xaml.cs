@@ -157,7 +157,7 @@ public sealed partial class PosWindow : Window
 
         // Must run before the build steps below, which all write to named controls.
         InitializeComponent();
-        WindowSizing.Set(this, 1320, 720, centered: true);
+        WindowSizing.Set(this, 1320, 720, resizable: true);
 
         // Quick buttons are built before ApplyCatalog so the cash panel they feed exists when the
         // first total is painted.

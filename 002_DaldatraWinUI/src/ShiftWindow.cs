@@ -96,7 +96,7 @@ public sealed partial class ShiftWindow : Window
         // Controls named in the XAML exist only after this call, so the screens and labels below
         // must be set up after it.
         InitializeComponent();
-        WindowSizing.Set(this, 1320, 720);
+        WindowSizing.Set(this, 1320, 720, resizable: true);
 
         // DrawerScreen calls back into this window for three things: sign-out, a fire-and-forget
         // summary refresh, and printing the shift report after the drawer closes.
@@ -266,7 +266,7 @@ public sealed partial class ShiftWindow : Window
 
         // A failed load puts its message in the footer. A later successful load does not clear it,
         // because only the next SetStatus replaces it.
-        if (state.LoadState == DataLoadState.Failed)
+        if (state.LoadState == DataLoadState.Error)
             SetStatus(state.ErrorMessage ?? "Gagal memuat.", isError: true);
 
         var checkIn = TillActions.CheckIn(state);
@@ -536,7 +536,7 @@ public sealed partial class ShiftWindow : Window
         // Without a shift date from the server, the session's Today is used.
         var attendance = new AttendanceRecord(
             summary.AttendanceId, summary.ShiftDate ?? Session.Today, summary.CheckInAt, summary.CheckOutAt,
-            summary.Location);
+            summary.Location, CheckOutLocation: null!);
         var drawer = summary.Drawer is null ? null : ToDrawerRecord(summary.Drawer, summary.AttendanceId);
 
         // A checkout time marks the attendance as ended; otherwise it is active.
