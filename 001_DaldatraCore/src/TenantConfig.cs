@@ -191,7 +191,7 @@ namespace Daldatra.Core
                 System.Globalization.CultureInfo.InvariantCulture,
                 out var parsed) => parsed,
             JsonValueKind.Number when element.TryGetDecimal(out var value) => value,
-            _ => throw new FormatException("Nilai uang tidak dikenali: " + element.GetRawText())
+            _ => throw new FormatException("Nilai uang tidak dikenali: " + (element.ValueKind == JsonValueKind.Undefined ? "(tidak ada)" : element.GetRawText()))
         };
     }
 
