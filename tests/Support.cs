@@ -11,7 +11,7 @@ using Daldatra.Printing;
 
 namespace Daldatra.Tests;
 
-public sealed record SentRequest(HttpMethod Method, string Path, HttpRequestMessage Message, string Body)
+public sealed record SentRequest(string Path, HttpRequestMessage Message, string Body)
 {
     public JsonElement Json => JsonDocument.Parse(Body).RootElement;
 }
@@ -31,7 +31,7 @@ public sealed class FakeServer : HttpMessageHandler
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         var body = request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(cancellationToken);
-        var sent = new SentRequest(request.Method, request.RequestUri!.AbsolutePath, request, body);
+        var sent = new SentRequest(request.RequestUri!.AbsolutePath, request, body);
         Requests.Add(sent);
         return Reply(sent);
     }
