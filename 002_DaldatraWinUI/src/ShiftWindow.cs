@@ -262,7 +262,7 @@ public sealed partial class ShiftWindow : Window
         var rejected = state.IsDrawerRejected;
 
         TopbarClock.Text = WibTime.Clock(Session.Clock.Now);
-        DashboardDateText.Text = Session.Clock.Now.ToString("dddd, d MMMM yyyy", CultureInfo.GetCultureInfo("id-ID"));
+        DashboardDateText.Text = WibTime.InWib(Session.Clock.Now).ToString("dddd, d MMMM yyyy", CultureInfo.GetCultureInfo("id-ID"));
 
         // A failed load puts its message in the footer. A later successful load does not clear it,
         // because only the next SetStatus replaces it.
