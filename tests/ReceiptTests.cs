@@ -2,7 +2,6 @@
  * Job 9, receipts: ReceiptBuilder's slips and payment proof, and the text and ESC/POS layout under
  * every printed document.
  */
-using System.Text;
 using Daldatra.Core;
 using Daldatra.Printing;
 
@@ -28,7 +27,7 @@ public sealed class ReceiptTests
         TicketCodes = codes,
     };
 
-    private static string Build(ReceiptRequest request) => Encoding.ASCII.GetString(new ReceiptBuilder().Build(request));
+    private static string Build(ReceiptRequest request) => Ascii.Of(new ReceiptBuilder().Build(request));
 
     [Fact]
     public void Each_ticket_code_gets_its_own_slip_with_a_QR_then_one_payment_proof()
@@ -129,7 +128,7 @@ public sealed class ReceiptTests
         writer.Qr(new string('x', 20));
 
         var bytes = writer.ToArray();
-        var text = Encoding.ASCII.GetString(bytes);
+        var text = Ascii.Of(bytes);
         Assert.StartsWith("KODE TIKET  ABCDEFGHIJKLMNOPQRST\nKODE TIKET\n  ABCDEFGHIJKLMNOPQRSTUVWXY\n", text);
         var store = text.IndexOf(QrStore + "\u0017\u00001P0", StringComparison.Ordinal);
         Assert.True(store > 0);
