@@ -90,6 +90,19 @@ public sealed class OfflineTests : IDisposable
     }
 
     [Fact]
+    public async Task A_drain_its_caller_cancels_is_cancelled_and_records_no_attempt()
+    {
+        _store.Add(Sale("a"));
+        using var cancel = new CancellationTokenSource();
+        _server.Reply = _ => { cancel.Cancel(); throw new TaskCanceledException(); };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => new SaleSyncService(_server.Client(), _store).SyncAsync("tok", "DEMO01", cancel.Token));
+
+        Assert.Equal((0, null), (_store.Load().Single().Attempts, _store.Load().Single().NextAttemptAt));
+    }
+
+    [Fact]
     public async Task A_settled_refusal_is_marked_and_the_drain_goes_on()
     {
         _store.Add(Sale("a"));

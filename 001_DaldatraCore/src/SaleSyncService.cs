@@ -185,10 +185,11 @@ public sealed class SaleSyncService
                     if (retryable)
                         break;
                 }
-                catch (Exception error)
+                catch (Exception error) when (error is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     // No status on this path is a transport failure, and retrying
-                    // the same key stays safe whatever it was.
+                    // the same key stays safe whatever it was. The caller's own
+                    // cancellation is no failure: it propagates and records nothing.
                     store.MarkAttempt(sale.Key, error.Message, false,
                         now + BackoffAfter(sale.Attempts));
                     failed++;
