@@ -835,8 +835,8 @@ public sealed partial class PosWindow : Window
                 || failure.StatusCode is null or >= System.Net.HttpStatusCode.InternalServerError)
             {
                 // Reached on a network failure, a missing status code or a status of 500 or
-                // higher; other error codes leave the quote null and Pay disabled. A null offline
-                // quote also leaves Pay disabled.
+                // higher; other error codes leave the quote null and Pay disabled and are shown
+                // below. A null offline quote also leaves Pay disabled.
                 var offline = OfflineQuote.FromCatalog(_catalog, _quantity, _selectedVehicleTypeId);
                 if (offline is not null)
                 {
@@ -846,6 +846,11 @@ public sealed partial class PosWindow : Window
                     // Non-error status, since selling continues on cached prices.
                     SetStatus("Luring: total memakai harga tersimpan. Promosi server menyusul saat sinkron.", isError: false);
                 }
+            }
+            else
+            {
+                // The server's own answer is shown, and an unauthorized one ends the session.
+                ShowFailure(failure);
             }
         }
         catch (Exception)
