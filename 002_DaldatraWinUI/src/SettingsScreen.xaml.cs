@@ -54,10 +54,12 @@ public sealed partial class SettingsScreen : UserControl
               PrinterBox.Items.Add(chosen);
           }
 
-          // The stored choice wins, else the first installed printer. For example, stored Q
-          // offline with installed [A] gives items [A, Q] and selects Q; with nothing stored and
-          // installed [A, B], A is shown but not saved.
-          var toShow = chosen ?? (installed.Count > 0 ? installed[0] : string.Empty);
+          // The stored choice wins, as the installed queue of that name in any letter case,
+          // else the first installed printer. For example, stored Q offline with installed [A]
+          // gives items [A, Q] and selects Q; with nothing stored and installed [A, B], A is
+          // shown but not saved.
+          var toShow = installed.FirstOrDefault(name => string.Equals(name, chosen, StringComparison.OrdinalIgnoreCase))
+              ?? chosen ?? (installed.Count > 0 ? installed[0] : string.Empty);
           if (toShow.Length > 0 && PrinterBox.Items.Contains(toShow))
           {
               PrinterBox.SelectedItem = toShow;
