@@ -99,7 +99,8 @@ public sealed class OfflineTests : IDisposable
         await Assert.ThrowsAnyAsync<OperationCanceledException>(
             () => new SaleSyncService(_server.Client(), _store).SyncAsync("tok", "DEMO01", cancel.Token));
 
-        Assert.Equal((0, null), (_store.Load().Single().Attempts, _store.Load().Single().NextAttemptAt));
+        var kept = _store.Load().Single();
+        Assert.Equal((0, null), (kept.Attempts, kept.NextAttemptAt));
     }
 
     [Fact]
