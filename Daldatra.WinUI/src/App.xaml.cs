@@ -14,13 +14,6 @@ namespace Daldatra.WinUI
 {
     public partial class App
     {
-        /// <summary>
-        /// Icon style flags for NativeMessageBox.Show: error for a fatal startup failure, warning
-        /// for a recoverable fault.
-        /// </summary>
-        private const uint MbIconError = 0x10;
-        private const uint MbIconWarning = 0x30;
-
         public static Window MainWindow { get; set; }
 
         private HttpClient _http;
@@ -47,8 +40,7 @@ namespace Daldatra.WinUI
                     o.Dsn =
                         "https://SENTRY_PUBLIC_KEY@sentry.example/0";
                     o.TracesSampleRate = 0.1;
-                    o.Release = "daldatra-pos@" +
-                        (typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0.0.0");
+                    o.Release = "daldatra-pos@" + AppVersion.Value;
                 });
 
                 _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
@@ -69,7 +61,7 @@ namespace Daldatra.WinUI
                 NativeMessageBox.Show(
                     "DALDATRA tidak dapat dimulai.\n\n" + ex.Message,
                     "DALDATRA",
-                    MbIconError);
+                    NativeMessageBox.ErrorIcon);
                 Exit();
             }
         }
@@ -82,7 +74,7 @@ namespace Daldatra.WinUI
                 "Terjadi kesalahan pada aplikasi.\n\n" + e.Message +
                 "\n\nTutup pesan ini untuk melanjutkan. Bila berulang, tutup dan buka kembali DALDATRA.",
                 "DALDATRA",
-                MbIconWarning);
+                NativeMessageBox.WarningIcon);
             // Marking the exception handled keeps WinUI from terminating the app after the dialog
             // closes.
             e.Handled = true;
