@@ -171,7 +171,7 @@ public sealed partial class PosWindow : Window
         RefreshPayGate();
     }
 
-    private static Microsoft.UI.Xaml.Style StyleOf(string key) =>
+    private static Style StyleOf(string key) =>
         (Style)Application.Current.Resources[key];
 
     private static Brush BrushOf(string key) => (Brush)Application.Current.Resources[key];
@@ -431,7 +431,7 @@ public sealed partial class PosWindow : Window
     private void AddVehicleTile(string name, string price, bool selected, Action onChoose)
     {
         // Selected tiles draw every element in the OnLeaf brush, others in Ink.
-        var ink = (Brush)Application.Current.Resources[selected ? "OnLeaf" : "Ink"];
+        var ink = BrushOf(selected ? "OnLeaf" : "Ink");
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, HorizontalAlignment = HorizontalAlignment.Center };
         var check = CheckGlyph(selected);
         check.Foreground = ink;
@@ -523,7 +523,7 @@ public sealed partial class PosWindow : Window
     private void AddPaymentCard(string label, bool selected, Action onChoose, string value)
     {
         // Same brush rule as the vehicle tiles.
-        var ink = (Brush)Application.Current.Resources[selected ? "OnLeaf" : "Ink"];
+        var ink = BrushOf(selected ? "OnLeaf" : "Ink");
 
         var content = new StackPanel { Spacing = 2 };
         // QRIS gets a drawn mark instead of a font glyph; see PaymentIcon.
@@ -581,7 +581,7 @@ public sealed partial class PosWindow : Window
     {
         // Shared tile builder used for the no-parking choice; unlike the vehicle and payment
         // builders it adds to whichever panel is passed.
-        var ink = (Brush)Application.Current.Resources[selected ? "OnLeaf" : "Ink"];
+        var ink = BrushOf(selected ? "OnLeaf" : "Ink");
 
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         // The glyph is drawn before the check mark when supplied.
@@ -1369,10 +1369,8 @@ public sealed partial class PosWindow : Window
         // Standard Indonesian cash-counting amounts.
         foreach (var amount in new[] { 5000, 10_000, 20_000, 50_000, 100_000 })
         {
-            // Each button's handler gets its own copy of the amount.
-            var value = amount;
             // The label is formatted as rupiah while the box receives the plain number.
-            AddCashButton(Rupiah.Format(value), () => SetCash(value));
+            AddCashButton(Rupiah.Format(amount), () => SetCash(amount));
         }
     }
 
@@ -1536,7 +1534,7 @@ public sealed partial class PosWindow : Window
         var glyph = new TextBlock
         {
             Text = "\uE73E",
-            FontFamily = (FontFamily)Application.Current.Resources["IconFont"],
+            FontFamily = IconFamily,
             FontSize = 11,
         };
 
@@ -1559,7 +1557,7 @@ public sealed partial class PosWindow : Window
         // Every method other than QRIS is drawn with a font glyph.
         if (value != "qris")
         {
-            var glyph = new TextBlock
+            return new TextBlock
             {
                 Text = value == "cash" ? "\uEC59" : "\uE8C7",
                 FontFamily = IconFamily,
@@ -1567,7 +1565,6 @@ public sealed partial class PosWindow : Window
                 Foreground = foreground,
                 HorizontalAlignment = HorizontalAlignment.Center,
             };
-            return glyph;
         }
 
         // An 18 by 18 field: finders 7 wide at offsets 0 and 11 cover 0–7 and 11–18 on each axis,
