@@ -39,7 +39,7 @@ public sealed partial class ShiftWindow : Window
     /// Created from this window's DispatcherQueue, so its ticks run on the UI thread and may update
     /// controls directly.
     /// </summary>
-    private readonly DispatcherQueueTimer _clock;
+    private readonly DispatcherQueueTimer _refreshTimer;
     /// <summary>
     /// Replays sales queued while offline; every summary refresh runs it first.
     /// </summary>
@@ -124,19 +124,19 @@ public sealed partial class ShiftWindow : Window
         _ = LoadLocationsAsync();
         _ = RefreshSummaryAsync();
 
-        _clock = DispatcherQueue.CreateTimer();
-        _clock.Interval = TimeSpan.FromSeconds(30);
-        _clock.IsRepeating = true;
+        _refreshTimer = DispatcherQueue.CreateTimer();
+        _refreshTimer.Interval = TimeSpan.FromSeconds(30);
+        _refreshTimer.IsRepeating = true;
         // Each tick repaints the clock and the running duration, then re-fetches server state,
         // which also retries pending sale sync.
-        _clock.Tick += (_, _) => { Refresh(); _ = RefreshSummaryAsync(); };
-        _clock.Start();
+        _refreshTimer.Tick += (_, _) => { Refresh(); _ = RefreshSummaryAsync(); };
+        _refreshTimer.Start();
 
         Current = this;
         // Stopping the timer on close keeps ticks from touching a closed window.
         Closed += (_, _) =>
         {
-            _clock.Stop();
+            _refreshTimer.Stop();
             if (ReferenceEquals(Current, this)) Current = null;
         };
     }
