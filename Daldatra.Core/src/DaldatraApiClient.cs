@@ -148,8 +148,6 @@ public sealed class DaldatraApiClient
 
     public async Task<PurchaseResult> PurchaseAsync(string personalAccessToken, PurchaseRequest purchase, CancellationToken cancellationToken = default)
     {
-        var payload = PurchasePayload(purchase);
-
         using var request = Authorized(HttpMethod.Post, "api/tickets/purchase-with-parking", personalAccessToken);
         // The key is attached only when non-blank, so a purchase without one carries no
         // Idempotency-Key header.
@@ -159,7 +157,7 @@ public sealed class DaldatraApiClient
             // throw on a malformed value.
             request.Headers.TryAddWithoutValidation("Idempotency-Key", purchase.IdempotencyKey);
         }
-        request.Content = JsonContent.Create(payload, options: Json);
+        request.Content = JsonContent.Create(PurchasePayload(purchase), options: Json);
         using var response = await SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         var purchaseResult = await ReadAsync<PurchaseResponse>(response, cancellationToken);

@@ -54,7 +54,7 @@ public sealed class ReceiptRequest
 /// </summary>
 public sealed class ReceiptBuilder
 {
-    public const int PaperWidth = 32;
+    public const int PaperWidth = EscPosWriter.PaperWidth;
 
     private static readonly Dictionary<string, string> PaymentLabels = new(StringComparer.OrdinalIgnoreCase)
     {
