@@ -1,8 +1,6 @@
 /*
  * Holds the drawer preview figures and a wrapper whose Preview may be null.
  */
-using System.Text.Json.Serialization;
-
 namespace Daldatra.Core;
 
 public sealed record DrawerPreview(

@@ -3,8 +3,6 @@
  * date. Trailing members default to null, so constructors may omit closing figures, differences,
  * rejection details and Id.
  */
-using System.Text.Json.Serialization;
-
 namespace Daldatra.Core;
 
 /// <summary>
