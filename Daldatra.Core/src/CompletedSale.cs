@@ -1,6 +1,6 @@
 namespace Daldatra.Core;
 
 /// <summary>
-/// La sortie complète d'une vente : le résultat métier et le reçu d'impression.
+/// The whole outcome of a sale: the sale result and the receipt to print.
 /// </summary>
 public sealed record CompletedSale(PurchaseResult Result, PreparedReceipt Receipt);

@@ -5,7 +5,7 @@
 namespace Daldatra.Core;
 
 /// <summary>
-/// Tiket fiyatından offline satın alma teklifi üretir.
+/// Builds an offline purchase quote from the ticket price.
 /// </summary>
 public static class OfflineQuote
 {

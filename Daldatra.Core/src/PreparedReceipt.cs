@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Daldatra.Core;
 
 /// <summary>
-/// Données figées d'un reçu pour une vente déjà horodatée.
+/// The fixed data of a receipt for a sale whose time is already set.
 /// </summary>
 public sealed record PreparedReceipt(
     string TransactionCode,

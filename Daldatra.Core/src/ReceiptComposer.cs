@@ -9,27 +9,27 @@ using System;
 namespace Daldatra.Core;
 
 /// <summary>
-/// Prend le résultat d'une vente confirmée par le service et le transforme en données déjà prêtes pour l'imprimante.
-/// Aucune vente réelle n'est reconstituée ici ; cette classe ne fait que figer ce qui a déjà été confirmé.
+/// Takes the result of a sale the server confirmed and turns it into data ready for the printer.
+/// No sale is rebuilt here; this class only fixes what has already been confirmed.
 /// </summary>
 /// <remarks>
-/// L'instant précis de la vente passe par paramètre pour que le reçu reste reproductible et testable sans toucher l'horloge du poste.
+/// The moment of the sale is passed in, so the receipt stays reproducible and testable without the till's clock.
 /// </remarks>
 public static class ReceiptComposer
 {
     /// <summary>
-    /// Compose le reçu à partir d'un <see cref="PurchaseResult"/> déjà reconnu comme vente.
+    /// Composes the receipt from a <see cref="PurchaseResult"/> already known to be a sale.
     /// </summary>
-    /// <param name="sale">Résultat métier, doit porter un montant total.</param>
-    /// <param name="brandName">Nom de l'établissement imprimé en titre du reçu.</param>
-    /// <param name="soldAt">Instant de la vente, conservé tel quel dans les données figées.</param>
-    /// <param name="paymentMethod">Mode d'encaissement libellé tel que saisi au guichet.</param>
-    /// <param name="parkingLabel">Formule de parking si elle a été vendue, ou null sinon.</param>
-    /// <param name="plateNumber">Plaque du véhicule si elle a été saisie, ou null sinon.</param>
-    /// <param name="customerName">Nom du titulaire du carnet s'il a été saisi, ou null sinon.</param>
+    /// <param name="sale">The sale result; it must carry a total amount.</param>
+    /// <param name="brandName">The venue name printed as the receipt's title.</param>
+    /// <param name="soldAt">The moment of the sale, kept as given in the fixed data.</param>
+    /// <param name="paymentMethod">The payment method as entered at the counter.</param>
+    /// <param name="parkingLabel">The parking option if one was sold, otherwise null.</param>
+    /// <param name="plateNumber">The vehicle plate if one was entered, otherwise null.</param>
+    /// <param name="customerName">The customer's name if one was entered, otherwise null.</param>
     /// <param name="cashReceived">
-    /// Montant remis en espèces, utilisé pour calculer la monnaie rendue sur reçu.
-    /// Ignoré si l'encaissement n'est pas en espèces, s'il est absent ou s'il ne dépasse pas le total.
+    /// The cash handed over, used to work out the change on the receipt.
+    /// Ignored when the payment is not cash, when it is absent or when it does not exceed the total.
     /// </param>
     public static CompletedSale Compose(PurchaseResult sale, string brandName, DateTimeOffset soldAt, string paymentMethod, string? parkingLabel, string? plateNumber, string? customerName, decimal? cashReceived = null)
     {

@@ -3,22 +3,22 @@ using System.Collections.Generic;
 namespace Daldatra.Core;
 
 /// <summary>
-/// Résultat d'un lot de synchronisation de ventes en attente.
+/// The result of one sync pass over the pending sales.
 /// </summary>
 public sealed record SaleSyncReport(int Synced, int Failed, int Remaining, IReadOnlyList<PurchaseResult> Results)
 {
     /// <summary>
-    /// Ventes encore en attente après la tentative ; vaut <see cref="Remaining"/> par défaut.
+    /// Sales still waiting after the pass; <see cref="Remaining"/> by default.
     /// </summary>
     public int Waiting { get; init; } = Remaining;
 
     /// <summary>
-    /// Ventes que le service a refusées.
+    /// Sales the server refused.
     /// </summary>
     public int Refused { get; init; }
 
     /// <summary>
-    /// Ventes retrouvées côté service, chacune associée à son dossier en attente ; la liste est vide par défaut.
+    /// Sales the server recorded, each paired with its pending record; empty by default.
     /// </summary>
     public IReadOnlyList<SaleSyncSuccess> Successes { get; init; } = System.Array.Empty<SaleSyncSuccess>();
 }

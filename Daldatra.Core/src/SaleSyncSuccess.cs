@@ -1,6 +1,6 @@
 namespace Daldatra.Core;
 
 /// <summary>
-/// Une vente en attente retrouvée côté service, associée au résultat renvoyé.
+/// A pending sale the server has recorded, paired with the result it returned.
 /// </summary>
 public sealed record SaleSyncSuccess(PendingSale Sale, PurchaseResult Result);
