@@ -101,9 +101,9 @@ public sealed class SaleSyncService
                     continue;
                 }
 
-                // Aired already, but its label could not be printed when it aired.
-                // Re-sending it would draw a second number for that same tap: play
-                // the missed call again instead.
+                // Recorded by the server already, but its tickets could not be printed
+                // then. Sending it again would ask for that same sale a second time:
+                // print the stored result instead.
                 if (sale.ServerResult is not null && onReplayed is not null)
                 {
                     try
@@ -126,9 +126,9 @@ public sealed class SaleSyncService
                     continue;
                 }
 
-                // Back off. Only draining this sale now would spend a number on
-                // an answer this device already refused: a 429 asked for time,
-                // and hammering the same key in that time buys refusals.
+                // Back off. Sending this sale now would only meet the answer this
+                // device was already given: a 429 asked for time, and hammering the
+                // same key in that time buys refusals.
                 if (sale.NextAttemptAt is { } resumeAt && resumeAt > now)
                     continue;
 
@@ -152,8 +152,8 @@ public sealed class SaleSyncService
                     }
                     else
                     {
-                        // Kept, flagged replayed, if the missed call cannot be
-                        // played: removing it here would lose that tap for good.
+                        // Kept, marked replayed, if its tickets cannot be printed:
+                        // removing it here would lose that sale's tickets for good.
                         var printed = await onReplayed(success);
                         // When printing is declined, the result is stored so the next run takes
                         // the replay branch, and continue keeps this sale out of this run's
