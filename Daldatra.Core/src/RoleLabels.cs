@@ -4,8 +4,8 @@
 namespace Daldatra.Core;
 
 /// <summary>
-/// Teks peran dalam Bahasa Indonesia — satu sumber, jadi peran "super_admin" tidak
-/// pernah terlihat mentah ke petugas.
+/// Role text in Indonesian from one source, so a raw role such as "super_admin" is never
+/// shown to staff.
 /// </summary>
 public static class RoleLabels
 {
@@ -20,7 +20,7 @@ public static class RoleLabels
         "ticket_officer" => "Petugas tiket",
         "gate_checker" => "Petugas gerbang",
         "finance_officer" => "Petugas keuangan",
-        // Peran kosong atau tidak ada ditampilkan dengan teks netral.
+        // An empty or missing role is shown with a neutral text.
         null or "" => "Peran tidak tersedia",
         _ => role,
     };

@@ -16,7 +16,7 @@ public enum DataLoadState
     Error,
 }
 
-/// <summary>Aksi yang menjadi masuk akal pada keadaan terminal ini (ADR-027).</summary>
+/// <summary>Whether an action makes sense in this till's current state, and why not.</summary>
 public sealed record ActionAvailability(bool Allowed, string Reason)
 {
     /// <summary>
@@ -28,8 +28,8 @@ public sealed record ActionAvailability(bool Allowed, string Reason)
 }
 
 /// <summary>
-/// Keadaan shift dan laci kas pada perangkat ini. Immutable; setiap transisi
-/// menghasilkan salinan baru.
+/// The shift and cash drawer state on this device. Immutable; every transition
+/// produces a new copy.
 /// </summary>
 public sealed record TillState(
     DataLoadState LoadState,
@@ -38,7 +38,7 @@ public sealed record TillState(
     DrawerRecord? Drawer,
     string? ErrorMessage,
     DrawerRecord? RejectedDrawer = null,
-    string? RejectedDrawerDate = null)  // Tanggal bisnis shift asal penolakan (yyyy-MM-dd)
+    string? RejectedDrawerDate = null)  // Business date of the rejected drawer's shift (yyyy-MM-dd)
 {
     /// <summary>
     /// Shared single instances; transitions always copy, so no caller can change them for another.
@@ -53,24 +53,24 @@ public sealed record TillState(
     public bool IsCheckedIn => ActiveShift?.CheckInAt != null && ActiveShift.CheckOutAt == null;
 
     /// <summary>
-    /// Shift terakhir di perangkat ini sudah ditutup pada hari ini — check-in lagi tidak
-    /// boleh lewat tombol kasir.
+    /// The last shift on this device was closed today, so checking in again is not allowed
+    /// from the cashier's button.
     /// </summary>
     public bool IsTodayClosed =>
         LastShift?.CheckOutAt is { } closedAt && WibTime.Date(closedAt) == WibTime.Date(DateTimeOffset.UtcNow);
 
     /// <summary>
-    /// Laci masih terbuka (belum ditutup). Aksi penjualan tidak boleh aktif kalau ini false.
-    /// Penutupan laci tidak mengunci shift — kasir tetap bisa mengakhiri shift sendiri
-    /// setelah laci ditutup.
+    /// The drawer is open (not yet closed). Selling must stay off while this is false.
+    /// Closing the drawer does not lock the shift: the cashier can still end the shift
+    /// after the drawer is closed.
     /// </summary>
     public bool IsDrawerOpen =>
         IsCheckedIn && Drawer is { OpenedAt: not null, ClosedAt: null };
 
     /// <summary>
-    /// Laci ditutup tapi dikembalikan admin untuk diedit ulang (<c>pending_audit</c>).
-    /// Deteksi memakai kombinasi field terstruktur, bukan hasil terjemahan teks.
-    /// Satu sumber kebenaran lintas UI (ADR-027).
+    /// The drawer was closed, but the admin returned it for a recount (<c>pending_audit</c>).
+    /// Detected from structured fields, not from translated text; the one rule every screen
+    /// uses.
     /// </summary>
     public bool IsDrawerRejected =>
         Drawer is { ClosedAt: not null, RejectedAt: not null }
@@ -88,9 +88,9 @@ public sealed record TillState(
 
     public TillState WithCheckIn(AttendanceRecord attendance)
     {
-        // Check-in yang ternyata sudah memiliki waktu checkout tidak boleh diperlakukan
-        // sebagai shift kasir aktif. Jaga invariant Core di sini agar semua jalur UI/test
-        // memakai aturan yang sama.
+        // A check-in that already has a checkout time must not be treated as an active
+        // cashier shift. The invariant is kept here in Core, so every UI and test path uses
+        // the same rule.
         if (attendance.CheckOutAt == null)
         {
             // LastShift is also set to the open attendance, so IsTodayClosed stays false for as
@@ -166,7 +166,7 @@ public static class TillActions
             return ActionAvailability.Deny("Laci kas sudah terbuka.");
         }
 
-        // Laci yang sudah ditutup tidak dibuka ulang.
+        // A drawer that has been closed is not opened again.
         if (state.Drawer?.ClosedAt != null)
         {
             // WithCheckIn does not clear Drawer, so a closed drawer still held in state keeps
@@ -179,9 +179,8 @@ public static class TillActions
 
     public static ActionAvailability CloseDrawer(TillState state)
     {
-        // Laci yang dikembalikan admin untuk direvisi boleh disubmit ulang, tanpa
-        // syarat shift aktif; aturannya tetap di Core supaya tidak ada dua sumber
-        // kebenaran (ADR-027).
+        // A drawer the admin returned for revision may be submitted again without an
+        // active shift; the rule stays in Core, so there are not two sources of truth.
         if (state.IsDrawerRejected)
         {
             // Tested before any shift check, so a drawer returned as pending_audit can be

@@ -5,7 +5,7 @@
 namespace Daldatra.Core;
 
 /// <summary>
-/// Teks status verifikasi dalam Bahasa Indonesia — satu sumber untuk semua tampilan.
+/// Verification status text in Indonesian, one source for every screen.
 /// </summary>
 public static class VerificationLabels
 {
