@@ -10,8 +10,8 @@ using System.Text;
 namespace Daldatra.Printing;
 
 /// <summary>
-/// Menyusun byte ESC/POS untuk printer thermal: <c>ESC @</c> reset, <c>GS V</c> memotong.
-/// Semua teks keluar sebagai ASCII.
+/// Assembles ESC/POS bytes for a thermal printer: <c>ESC @</c> resets, <c>GS V</c> cuts.
+/// All text goes out as ASCII.
 /// </summary>
 internal sealed class EscPosWriter
 {
@@ -19,7 +19,7 @@ internal sealed class EscPosWriter
     /// Line width in characters used by Text, Row and Divider; Row pads a label and value to
     /// exactly this many.
     /// </summary>
-    public const int PaperWidth = 32; // karakter per baris
+    public const int PaperWidth = 32; // characters per line
 
     private const byte Esc = 0x1B;
     private const byte Gs = 0x1D;
@@ -48,7 +48,7 @@ internal sealed class EscPosWriter
 
     public void DoubleSize(bool on) => _output.AddRange(on ? DoubleOn : DoubleOff);
 
-    /// <summary>Teks multi-baris, dibungkus di batas kata selebar kertas.</summary>
+    /// <summary>Multi-line text, wrapped at word boundaries to the paper width.</summary>
     public void Text(string text)
     {
         // Sanitize turns any newlines in the input into spaces, so printed line breaks come only
@@ -59,7 +59,7 @@ internal sealed class EscPosWriter
         }
     }
 
-    /// <summary>Label di kiri, nilai di kanan; jika tak muat, label dan nilai dibungkus terpisah.</summary>
+    /// <summary>Label on the left, value on the right; when they do not fit, each wraps on its own.</summary>
     public void Row(string label, string value)
     {
         var left = PrinterText.Sanitize(label);
@@ -74,7 +74,7 @@ internal sealed class EscPosWriter
             return;
         }
 
-        // Sisa satu spasi pun tak ada, jadi label dibungkus dan nilai berdiri sendiri.
+        // Not even one space is left, so the label wraps and the value stands on its own.
         Text(left);
         // Value lines are wrapped to 30 and indented two spaces so they read as belonging to the
         // label above.
@@ -90,7 +90,7 @@ internal sealed class EscPosWriter
     public void Divider() => Text(new string('-', PaperWidth));
 
     /// <summary>
-    /// Cetak QR lewat perintah <c>GS ( k</c> printer. <paramref name="moduleSize"/> dalam titik per modul.
+    /// Prints a QR code through the printer's <c>GS ( k</c> command. <paramref name="moduleSize"/> is in dots per module.
     /// </summary>
     public void Qr(string content, int moduleSize = 6)
     {
@@ -124,7 +124,7 @@ internal sealed class EscPosWriter
 
     public void Cut()
     {
-        // Beberapa baris kosong supaya pisau tidak memotong baris terakhir.
+        // A few blank lines, so the cutter does not cut through the last line.
         for (var i = 0; i < 6; i++)
         {
             _output.Add(0x0A);

@@ -10,8 +10,8 @@ using System.Text;
 namespace Daldatra.Printing;
 
 /// <summary>
-/// Menyederhanakan teks ke ASCII untuk printer thermal: tanda baca tipografis dan
-/// huruf beraksen dilipat, spasi dirapatkan, karakter kontrol dibuang.
+/// Reduces text to ASCII for a thermal printer: typographic punctuation and accented
+/// letters are folded, spaces collapsed and control characters dropped.
 /// </summary>
 internal static class PrinterText
 {
@@ -107,8 +107,8 @@ internal static class PrinterText
     }
 
     /// <summary>
-    /// Hanya putus di spasi jika kata memang muat dalam satu baris; kata yang lebih
-    /// panjang terpaksa dipotong apa adanya (mis. kode tiket tanpa spasi).
+    /// Breaks at a space only when the word fits on one line; a longer word is cut where
+    /// it stands (such as a ticket code without spaces).
     /// </summary>
     public static IEnumerable<string> Wrap(string text, int width)
     {

@@ -10,8 +10,8 @@ using System.Runtime.InteropServices;
 namespace Daldatra.Printing;
 
 /// <summary>
-/// Kirim byte mentah ke printer melalui spooler Windows dengan tipe data RAW,
-/// agar byte ESC/POS lewat utuh tanpa ditafsir ulang driver.
+/// Sends raw bytes to a printer through the Windows spooler with the RAW data type,
+/// so the ESC/POS bytes pass through whole, without the driver reinterpreting them.
 /// </summary>
 public static class RawPrinter
 {

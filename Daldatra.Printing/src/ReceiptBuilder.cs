@@ -48,9 +48,9 @@ public sealed class ReceiptRequest
 }
 
 /// <summary>
-/// Membentuk struk tanpa layout eksternal: semuanya perintah ESC/POS
-/// yang dikirim langsung ke spooler. Satu slip tiket per kode, lalu satu
-/// bukti pembayaran.
+/// Builds receipts without an outside layout: everything is ESC/POS commands
+/// sent straight to the spooler. One ticket slip per code, then one
+/// payment proof.
 /// </summary>
 public sealed class ReceiptBuilder
 {

@@ -27,7 +27,7 @@ public sealed class ShiftReportRequest
     public DateTimeOffset PrintedAt { get; init; }
 }
 
-/// <summary>ESC/POS laporan tutup laci.</summary>
+/// <summary>The ESC/POS drawer-closing report.</summary>
 public sealed class ShiftReportBuilder
 {
     public byte[] Build(ShiftReportRequest request)
