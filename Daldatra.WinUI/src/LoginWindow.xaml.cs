@@ -50,9 +50,9 @@ public sealed partial class LoginWindow : Window
     }
 
     /// <summary>
-    /// Dipanggil sekali setelah jendela siap tampil: lebih dulu mencoba
-    /// melanjutkan sesi terakhir; bila berhasil, layar kasir langsung
-    /// dibuka. Bila tidak bisa, formulir masuk tampil seperti biasa.
+    /// Called once the window is ready to show: it first tries to resume
+    /// the last session and, when that works, opens the till screen at
+    /// once. Otherwise the sign-in form shows as usual.
     /// </summary>
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
@@ -70,10 +70,10 @@ public sealed partial class LoginWindow : Window
     }
 
     /// <summary>
-    /// Mengeksekusi keputusan <see cref="SessionResume"/>. Mengembalikan
-    /// true hanya bila sesi tersimpan dapat dilanjutkan; token dan katalog
-    /// disimpan untuk membuka layar kasir. Jawaban lain membiarkan formulir
-    /// terlihat dengan keterangan masing-masing.
+    /// Carries out the <see cref="SessionResume"/> decision. Returns true
+    /// only when the saved session can be resumed; the token and catalogue
+    /// are kept to open the till screen. Any other answer leaves the form
+    /// showing, with its own note.
     /// </summary>
     internal async Task<bool> ResumeAsync()
     {
@@ -101,8 +101,8 @@ public sealed partial class LoginWindow : Window
                 }
                 catch (TenantCacheCorruptException)
                 {
-                    // Gagal menulis cache tidak menahan kasir karena katalog
-                    // segar sudah ada di memori untuk layar baru.
+                    // A failed cache write does not hold the cashier up, because the
+                    // fresh catalogue is already in memory for the new screen.
                 }
 
                 _resumedToken = result.Token;
@@ -131,10 +131,11 @@ public sealed partial class LoginWindow : Window
     }
 
     /// <summary>
-    /// Masuk dengan kode venue, email, sandi. Sandi dikosongkan bila server
-    /// menolak percobaan masuk. Segera setelah login, katalog produk
-    /// ditarik: itulah uji hak akses nyata ke aplikasi kasir; bila lulus,
-    /// katalog disimpan untuk tampilan luring dan layar kasir dibuka.
+    /// Signs in with venue code, email and password. The password is cleared
+    /// when the server refuses the attempt. Right after login the product
+    /// catalogue is fetched: that is the real test of access to the till
+    /// app; when it passes, the catalogue is cached for offline use and the
+    /// till screen opens.
     /// </summary>
     private async void OnSignInClick(object sender, RoutedEventArgs e)
     {
@@ -183,9 +184,9 @@ public sealed partial class LoginWindow : Window
             }
             catch (DaldatraApiException fail)
             {
-                // Login sudah berhasil, tetapi token tidak disimpan bila
-                // katalog gagal dimuat. Token baru diamankan ketika kasir
-                // dapat melanjutkan ke layar transaksi.
+                // Login succeeded, but the token is not saved when the
+                // catalogue fails to load. The new token is kept only once the
+                // cashier can go on to the sales screen.
                 SetStatus("Masuk berhasil, tetapi katalog harga gagal dimuat: " +
                     fail.UserMessage, isError: true);
                 return;
@@ -207,9 +208,9 @@ public sealed partial class LoginWindow : Window
             }
             catch (TokenProtectionUnavailableException)
             {
-                // Sesi tetap berjalan di memori, tetapi tidak disimpan ke
-                // disk. Kasir cukup masuk lagi memakai sandi pada shift
-                // berikutnya.
+                // The session keeps running in memory but is not saved to
+                // disk. The cashier signs in with the password again next
+                // shift.
                 SetStatus("Masuk berhasil, tetapi perangkat ini tidak dapat mengingat sesi. " +
                     "Masukkan sandi lagi pada shift berikutnya.", isError: false);
             }
@@ -263,10 +264,9 @@ public sealed partial class LoginWindow : Window
     }
 
     /// <summary>
-    /// Memperingatkan — tanpa memblokir masuk — bila laman rilis menunjukkan
-    /// versi yang lebih baru. Kegagalan diam-diam dipilih: memeriksa
-    /// pembaruan tidak layak mengganggu niat utama kasir untuk segera
-    /// berjualan.
+    /// Warns, without blocking sign-in, when the release page shows a newer
+    /// version. Failing silently is deliberate: an update check is not worth
+    /// getting in the way of a cashier who wants to start selling.
     /// </summary>
     private async Task ShowUpdateHintAsync()
     {
@@ -285,8 +285,8 @@ public sealed partial class LoginWindow : Window
         }
         catch (DaldatraApiException)
         {
-            // Tidak terhubung bukan masalah kasir: katalog luring tetap
-            // bisa dipakai nanti.
+            // Being offline is not the cashier's problem: the offline
+            // catalogue can still be used later.
             UpdateText.Visibility = Visibility.Collapsed;
         }
     }

@@ -7,8 +7,8 @@ using System.Runtime.InteropServices;
 namespace Daldatra.WinUI;
 
 /// <summary>
-/// Dialog native Windows dipakai saat tidak ada jendela WinUI yang dapat
-/// dipercaya, misalnya kegagalan startup sebelum layar bootstrap tampil.
+/// A native Windows dialog, used when no WinUI window can be relied on,
+/// such as a startup failure before the first window shows.
 /// </summary>
 internal static class NativeMessageBox
 {

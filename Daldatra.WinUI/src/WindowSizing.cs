@@ -11,22 +11,21 @@ using WinRT.Interop;
 namespace Daldatra.WinUI;
 
 /// <summary>
-/// Satuan ukuran jendela di sini untuk semua jendela aplikasi, termasuk
-/// jendela bermasalah startup di <c>App</c>.
+/// The one place where every app window is sized.
 /// </summary>
 internal static class WindowSizing
 {
     [DllImport("user32.dll")]
     private static extern uint GetDpiForWindow(nint hwnd);
     /// <summary>
-    /// Menetapkan ukuran isi jendela dalam satuan layar (DIP konvensional
-    /// 96 DPI) lalu menjaga isinya tetap sepenuhnya berada di area kerja
-    /// monitor: bila ukuran alami hasil skala DPI melebihi area kerja,
-    /// jendela diperkecil sampai muat dan tetap di tengah, sehingga tidak
-    /// pernah menutupi taskbar atau keluar dari layar pada resolusi rendah.
+    /// Sets the window's content size in screen units (conventional 96 DPI
+    /// DIPs), then keeps the window wholly inside the monitor's work area:
+    /// when the DPI-scaled natural size exceeds the work area, the window
+    /// shrinks until it fits and stays centred, so it never covers the
+    /// taskbar or runs off the screen at low resolutions.
     /// </summary>
     /// <param name="resizable">
-    /// Menentukan apakah jendela boleh diubah ukurannya dan dimaksimalkan.
+    /// Whether the window may be resized and maximized.
     /// </param>
     public static void Set(Window window, int dipWidth, int dipHeight, bool resizable)
     {
