@@ -56,7 +56,7 @@ public sealed class SaleSyncService
     /// as distinct from one the server has given a settled reason to refuse.
     /// </summary>
     private static bool IsRetryable(DaldatraApiException error)
-        => error.IsUnauthorized || (int?)error.StatusCode is 408 or 429;
+        => error.IsUnauthorized || error.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests;
 
     public SaleSyncService(DaldatraApiClient client, PendingSaleStore store = null)
     {
